@@ -128,7 +128,7 @@ class VBridgerPatch
     // 只承认"修复前"的快照, 不承认补丁派生物
     static string OriginalBackup(string dll)
     {
-        var dir  = Path.GetDirectoryName(dll);
+        var dir  = Path.GetDirectoryName(Path.GetFullPath(dll));
         var name = Path.GetFileName(dll);
         // Candidates are ordered newest first by write time, so the newest unpatched backup wins.
         var cands = Directory.GetFiles(dir, name + ".bak_*")
