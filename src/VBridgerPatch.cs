@@ -22,9 +22,11 @@ class VBridgerPatch
         {
             // Loading from bytes leaves the file unlocked so it can be overwritten later.
             var m = ModuleDefMD.Load(File.ReadAllBytes(path));
+            bool found = false;
             foreach (var t in m.GetTypes())
             {
                 if (t.FullName != "SFB.StandaloneFileBrowserWindows") continue;
+                found = true;
                 foreach (var md in t.Methods)
                 {
                     if (!md.HasBody) continue;
@@ -35,9 +37,9 @@ class VBridgerPatch
                     }
                 }
             }
-            // This also returns true when the type is absent. Any load failure counts as not
-            // patched.
-            return true;
+            // A build without the type is not patched, so apply goes on to report it. Any load
+            // failure counts as not patched.
+            return found;
         }
         catch { return false; }
     }

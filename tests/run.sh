@@ -32,6 +32,8 @@ run apply missing.dll
 check "a missing file exits 2" '[ $rc = 2 ]'
 run frob Assembly-CSharp.dll
 check "an unknown action exits 1" '[ $rc = 1 ]'
+cp "$exe" Other.dll; run apply Other.dll
+check "apply on a build without the file browser warns, exit 4" '[ $rc = 4 ] && grep -q "\[WARN\]" <<<"$out"'
 run restore Assembly-CSharp.dll
 check "restore with no backup exits 3" '[ $rc = 3 ]'
 
