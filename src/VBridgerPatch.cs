@@ -59,9 +59,8 @@ class VBridgerPatch
                 var opCall = ins[i].Operand as IMethod;
                 if (opCall == null || opCall.Name != "GetActiveWindow") continue;
 
-                var showSig = ins[i + 2].Operand as IMethod;
-                var show = showSig as MemberRef;
-                if (showSig == null || showSig.Name != "ShowDialog" || show == null) continue;
+                var show = ins[i + 2].Operand as MemberRef;
+                if (show == null || show.Name != "ShowDialog") continue;
 
                 // 1) 用同一声明类型、同一返回类型建一个无参的 ShowDialog(),
                 //    放在 GetActiveWindow 的位置上
@@ -116,7 +115,7 @@ class VBridgerPatch
 
                 // Calls on the shared VistaFileDialog base inside OpenFolderPanel go to
                 // FolderBrowserDialog. Everywhere else they go to OpenFileDialog.
-                ITypeDefOrRef resolved = (owner == "VistaFolderBrowserDialog" || m.Name == "OpenFolderPanel") ? (ITypeDefOrRef)winFold : (ITypeDefOrRef)winOpen;
+                ITypeDefOrRef resolved = (owner == "VistaFolderBrowserDialog" || m.Name == "OpenFolderPanel") ? winFold : winOpen;
                 
                 // The signature is reused unchanged, so the target type must have a member with
                 // the same name and signature.
