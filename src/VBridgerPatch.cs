@@ -115,11 +115,11 @@ class VBridgerPatch
 
                 // Calls on the shared VistaFileDialog base inside OpenFolderPanel go to
                 // FolderBrowserDialog. Everywhere else they go to OpenFileDialog.
-                ITypeDefOrRef resolved = (owner == "VistaFolderBrowserDialog" || m.Name == "OpenFolderPanel") ? winFold : winOpen;
+                ITypeDefOrRef target = (owner == "VistaFolderBrowserDialog" || m.Name == "OpenFolderPanel") ? winFold : winOpen;
                 
                 // The signature is reused unchanged, so the target type must have a member with
                 // the same name and signature.
-                ins.Operand = new MemberRefUser(mod, op.Name, op.MethodSig, resolved);
+                ins.Operand = new MemberRefUser(mod, op.Name, op.MethodSig, target);
                 done++;
             }
         }
@@ -189,18 +189,18 @@ class VBridgerPatch
         mod = ModuleDefMD.Load(File.ReadAllBytes(dll));
         Console.WriteLine("[2/4] loaded: " + mod.Name);
 
-        int a = RemoveOwner();
-        Console.WriteLine("[2/4] owner-window calls removed: " + a);
+        int removed = RemoveOwner();
+        Console.WriteLine("[2/4] owner-window calls removed: " + removed);
 
-        int b = SwapDialogType();
-        Console.WriteLine("[3/4] dialog refs swapped: " + b);
+        int swapped = SwapDialogType();
+        Console.WriteLine("[3/4] dialog refs swapped: " + swapped);
 
         // The file is written even when nothing matched; exit code 4 only reports this afterwards.
         mod.Write(dll);
         Console.WriteLine("[4/4] written: " + dll);
         Console.WriteLine("       size: " + (new FileInfo(dll).Length / 1024) + " KB");
 
-        if (a == 0 && b == 0)
+        if (removed == 0 && swapped == 0)
         {
             Console.WriteLine("[WARN] nothing matched - unsupported build?");
             return 4;
